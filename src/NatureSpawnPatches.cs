@@ -263,9 +263,9 @@ namespace PEAKNatureItems
                 string prefabName = FirstSpawnedName(spawned);
                 SpawnPool reroll = NatureCatalog.ResolveForRoll(host);
                 CopyVariety varietyMode = NatureCatalog.IsNaturePool(reroll)
-                    ? LootStore.GetCopyVariety(reroll) : CopyVariety.Clone;
+                    ? LootStore.GetCopyVariety(reroll) : CopyVariety.Same;
                 SpawnDeal deal = null;
-                if (varietyMode != CopyVariety.Clone)
+                if (varietyMode != CopyVariety.Same)
                 {
                     deal = LootStore.BeginPoolDeal(reroll, varietyMode);
                     if (deal != null)
@@ -736,7 +736,7 @@ namespace PEAKNatureItems
                         ? ((SingleItemSpawner)host).prefab.name
                         : (host is Spawner && ((Spawner)host).spawnedObjectPrefab != null
                             ? ((Spawner)host).spawnedObjectPrefab.name : null));
-                bool replaceFixed = LootStore.GetFixedMode(canonical) != FixedMode.AsSpawns;
+                bool replaceFixed = LootStore.GetFixedMode(canonical) != CopyVariety.Same;
                 List<PhotonView> added = new List<PhotonView>(baseCount * extra);
                 for (int i = 0; i < baseCount; i++)
                 {

@@ -98,14 +98,14 @@ namespace PEAKNatureItems
             return tmp;
         }
 
-        internal static LayoutElement MakeNonCollapsing(GameObject go, float height, float minWidth = 0f)
+        internal static LayoutElement MakeNonCollapsing(GameObject go, float height, float minWidth = 0f, float flexible = 0f)
         {
-            // Min and preferred height are equal and flexible height is 0, so a layout group can
-            // neither squash this row nor stretch it.
+            // Min and preferred height are equal and flexible height defaults to 0, so a layout
+            // group can neither squash this row nor stretch it.
             var le = go.GetComponent<LayoutElement>() ?? go.AddComponent<LayoutElement>();
             le.minHeight = height;
             le.preferredHeight = height;
-            le.flexibleHeight = 0f;
+            le.flexibleHeight = flexible;
             if (minWidth > 0f)
             {
                 le.minWidth = minWidth;
@@ -591,7 +591,7 @@ namespace PEAKNatureItems
             return hlg;
         }
 
-        internal static void Stretch(RectTransform rt, float padX, float padY)
+        internal static void Stretch(RectTransform rt, float padX = 0f, float padY = 0f)
         {
             rt.anchorMin = Vector2.zero;
             rt.anchorMax = Vector2.one;
