@@ -3,6 +3,7 @@
 // what every spawner spawned.
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using Peak;
 using Photon.Pun;
 using TMPro;
@@ -41,26 +42,10 @@ public static class GameSetup
     }
 
     /// <summary>Components sorted by object name, then instance id, so every run walks them alike.</summary>
-    public static List<T> Sorted<T>(T[] found) where T : Component
+    public static List<T> Sorted<T>(IEnumerable<T> found) where T : Component
     {
-        List<T> list = new List<T>();
-        if (found != null)
-        {
-            for (int i = 0; i < found.Length; i++)
-            {
-                if (found[i] != null)
-                {
-                    list.Add(found[i]);
-                }
-            }
-        }
-
-        list.Sort((a, b) =>
-        {
-            int byName = string.CompareOrdinal(a.name, b.name);
-            return byName != 0 ? byName : a.GetInstanceID().CompareTo(b.GetInstanceID());
-        });
-        return list;
+        return found.Where(c => c != null).OrderBy(c => c.name, StringComparer.Ordinal)
+            .ThenBy(c => c.GetInstanceID()).ToList();
     }
 
     private static void BuildAirport()
@@ -73,46 +58,38 @@ public static class GameSetup
         BuildCommon();
         new GameObject("LevelGenerator").AddComponent<LevelGenerator>();
 
-        BerryBush bush = MakeSpawner<BerryBush>("BerryBush_Thicket", new Vector3(0f, 0f, 8f),
+        const Spawner.SpawnMode Pool = Spawner.SpawnMode.SpawnPool;
+        BerryBush bush = MakeSpawner<BerryBush>("BerryBush_Thicket", new Vector3(0f, 0f, 8f), Pool, SpawnPool.Thicket,
             new Vector3(-0.4f, 0.8f, 0f), new Vector3(0.4f, 0.9f, 0.1f), new Vector3(0f, 1.1f, -0.3f), new Vector3(0.1f, 0.6f, 0.4f));
-        bush.spawnMode = Spawner.SpawnMode.SpawnPool;
-        bush.spawnPool = SpawnPool.Thicket;
         bush.possibleBerries = new Vector2(1f, 3f);
         bush.randomPow = 1.5f;
         bush.isKinematic = true;
 
-        BerryVine vine = MakeSpawner<BerryVine>("BerryVine_Creeper", new Vector3(6f, 0f, 8f),
-            new Vector3(0f, 2f, 0f), new Vector3(0.3f, 2.3f, 0f), new Vector3(-0.3f, 2.6f, 0f), new Vector3(0.2f, 2.9f, 0f), new Vector3(-0.1f, 3.2f, 0f));
-        vine.spawnMode = Spawner.SpawnMode.SpawnPool;
-        vine.spawnPool = SpawnPool.Creeper;
+        BerryVine vine = MakeSpawner<BerryVine>("BerryVine_Creeper", new Vector3(6f, 0f, 8f), Pool, SpawnPool.Creeper,
+            new Vector3(0f, 2f, 0f), new Vector3(0.3f, 2.3f, 0f), new Vector3(-0.3f, 2.6f, 0f), new Vector3(0.2f, 2.9f, 0f),
+            new Vector3(-0.1f, 3.2f, 0f));
         vine.spawns = SpawnListFor(SpawnPool.Creeper);
         vine.possibleBerries = new Vector2(2f, 4f);
-        vine.randomPow = 1f;
         vine.spawnOffsetWorldSpace = new Vector3(0f, -0.3f, 0f);
         vine.isKinematic = true;
 
-        GroundPlaceSpawner meadow = MakeSpawner<GroundPlaceSpawner>("GroundSpawner_Meadow", new Vector3(12f, 0f, 8f),
+        GroundPlaceSpawner meadow = MakeSpawner<GroundPlaceSpawner>("GroundSpawner_Meadow", new Vector3(12f, 0f, 8f), Pool, SpawnPool.Meadow,
             new Vector3(-1f, 1.5f, 0f), new Vector3(1f, 1.5f, 0f), new Vector3(0f, 1.5f, 1f), new Vector3(0f, 1.5f, -1f));
-        meadow.spawnMode = Spawner.SpawnMode.SpawnPool;
-        meadow.spawnPool = SpawnPool.Meadow;
         meadow.spawns = SpawnListFor(SpawnPool.Meadow);
         meadow.possibleItems = new Vector2(1f, 3f);
 
-        GroundPlaceSpawner grotto = MakeSpawner<GroundPlaceSpawner>("GroundSpawner_Grotto", new Vector3(18f, 0f, 8f),
+        GroundPlaceSpawner grotto = MakeSpawner<GroundPlaceSpawner>("GroundSpawner_Grotto", new Vector3(18f, 0f, 8f), Pool, SpawnPool.Grotto,
             new Vector3(-0.8f, 1.2f, 0f), new Vector3(0.8f, 1.2f, 0f), new Vector3(0f, 1.2f, 0.8f));
-        grotto.spawnMode = Spawner.SpawnMode.SpawnPool;
-        grotto.spawnPool = SpawnPool.Grotto;
         grotto.spawns = SpawnListFor(SpawnPool.Grotto);
         grotto.possibleItems = new Vector2(2f, 3f);
 
-        Spawner shore = MakeSpawner<Spawner>("Spawner_Shoreline", new Vector3(24f, 0f, 8f),
+        MakeSpawner<Spawner>("Spawner_Shoreline", new Vector3(24f, 0f, 8f), Pool, SpawnPool.Shoreline,
             new Vector3(-0.5f, 0.3f, 0f), new Vector3(0.5f, 0.3f, 0f));
-        shore.spawnMode = Spawner.SpawnMode.SpawnPool;
-        shore.spawnPool = SpawnPool.Shoreline;
+        MakeSpawner<Luggage>("Luggage_Basic", new Vector3(12f, 0f, -6f), Pool, SpawnPool.LuggageCommon,
+            new Vector3(-0.3f, 0.4f, 0f), new Vector3(0f, 0.4f, 0f), new Vector3(0.3f, 0.4f, 0f));
 
-        Spawner flare = MakeSpawner<Spawner>("FlareSpawner", new Vector3(0f, 0f, -6f), new Vector3(0f, 1f, 0f));
-        flare.spawnMode = Spawner.SpawnMode.SingleItem;
-        flare.spawnPool = SpawnPool.None;
+        Spawner flare = MakeSpawner<Spawner>("FlareSpawner", new Vector3(0f, 0f, -6f), Spawner.SpawnMode.SingleItem, SpawnPool.None,
+            new Vector3(0f, 1f, 0f));
         flare.spawnedObjectPrefab = PrefabNamed("Flare");
         flare.isKinematic = true;
         flare.spawnTransformIsSpawnerTransform = true;
@@ -123,10 +100,9 @@ public static class GameSetup
         shell.prefab = PrefabNamed("Shell Big");
         shell.isKinematic = true;
 
-        Luggage luggage = MakeSpawner<Luggage>("Luggage_Basic", new Vector3(12f, 0f, -6f),
-            new Vector3(-0.3f, 0.4f, 0f), new Vector3(0f, 0.4f, 0f), new Vector3(0.3f, 0.4f, 0f));
-        luggage.spawnMode = Spawner.SpawnMode.SpawnPool;
-        luggage.spawnPool = SpawnPool.LuggageCommon;
+        GameObject gourdObject = new GameObject("GourdSpawner");
+        gourdObject.transform.position = new Vector3(18f, 0.4f, -6f);
+        gourdObject.AddComponent<SingleItemSpawner>().prefab = PrefabNamed("Vine Gourd");
     }
 
     /// <summary>The game's UI canvas with the pause menu, the player, the cursor handler and the event system.</summary>
@@ -140,7 +116,6 @@ public static class GameSetup
         TextMeshProUGUI hudText = hud.AddComponent<TextMeshProUGUI>();
         hudText.font = _gameFont;
         hudText.fontSize = 24f;
-        hudText.text = string.Empty;
 
         // The page starts closed; it is deactivated before its components are added.
         GameObject pageObject = NewUiObject("PauseMenuMainPage", canvasObject.transform, Vector2.zero);
@@ -184,7 +159,8 @@ public static class GameSetup
         return button;
     }
 
-    private static T MakeSpawner<T>(string name, Vector3 position, params Vector3[] spots) where T : Spawner
+    private static T MakeSpawner<T>(string name, Vector3 position, Spawner.SpawnMode mode, SpawnPool pool, params Vector3[] spots)
+        where T : Spawner
     {
         GameObject go = new GameObject(name);
         go.transform.position = position;
@@ -195,7 +171,10 @@ public static class GameSetup
             spot.transform.localPosition = spots[i];
         }
 
-        return go.AddComponent<T>();
+        T spawner = go.AddComponent<T>();
+        spawner.spawnMode = mode;
+        spawner.spawnPool = pool;
+        return spawner;
     }
 
     /// <summary>A spawn list of every item whose spawnLocations include the pool, weighted by rarity.</summary>
@@ -270,10 +249,8 @@ public static class SpawnReport
     /// <summary>One line per spawner, by name: "Name (Type, pool): item, item" or ": (nothing)".</summary>
     public static List<string> Describe()
     {
-        List<Component> spawners = new List<Component>();
-        spawners.AddRange(GameSetup.Sorted(Object.FindObjectsByType<Spawner>(FindObjectsSortMode.None)));
-        spawners.AddRange(GameSetup.Sorted(Object.FindObjectsByType<SingleItemSpawner>(FindObjectsSortMode.None)));
-        spawners.Sort((a, b) => string.CompareOrdinal(a.name, b.name));
+        List<Component> spawners = GameSetup.Sorted(Object.FindObjectsByType<Spawner>(FindObjectsSortMode.None)
+            .Cast<Component>().Concat(Object.FindObjectsByType<SingleItemSpawner>(FindObjectsSortMode.None)));
 
         List<string> lines = new List<string>();
         for (int i = 0; i < spawners.Count; i++)

@@ -14,11 +14,9 @@ public class GUIManager : MonoBehaviour
     public PauseMenuMainPage pauseMenuMainPage;
     public bool windowBlockingInput;
     public bool windowShowingCursor;
+    private bool _otherWindowOpen;
 
-    public bool IsPauseMenuOpen
-    {
-        get { return pauseMenuMainPage != null && pauseMenuMainPage.gameObject.activeSelf; }
-    }
+    public bool IsPauseMenuOpen => pauseMenuMainPage != null && pauseMenuMainPage.gameObject.activeSelf;
 
     public void OpenPauseMenu()
     {
@@ -59,11 +57,16 @@ public class GUIManager : MonoBehaviour
         windowShowingCursor = open;
     }
 
-    /// <summary>Escape opens or closes the pause menu.</summary>
+    /// <summary>
+    /// Escape opens or closes the pause menu, unless another window blocked input last frame:
+    /// that window takes the key.
+    /// </summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void LateUpdate()
     {
-        if (!Input.GetKeyDown(KeyCode.Escape))
+        bool otherWindow = _otherWindowOpen;
+        _otherWindowOpen = windowBlockingInput && !IsPauseMenuOpen;
+        if (!Input.GetKeyDown(KeyCode.Escape) || otherWindow)
         {
             return;
         }
@@ -99,46 +102,24 @@ public class PauseMenuMainPage : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void Start()
     {
-        if (m_resumeButton != null)
-        {
-            m_resumeButton.onClick.AddListener(OnResume);
-        }
-
-        if (m_settingsButton != null)
-        {
-            m_settingsButton.onClick.AddListener(OnSettings);
-        }
-
-        if (m_quitButton != null)
-        {
-            m_quitButton.onClick.AddListener(OnQuit);
-        }
+        m_resumeButton.onClick.AddListener(OnResume);
+        m_settingsButton.onClick.AddListener(OnSettings);
+        m_quitButton.onClick.AddListener(OnQuit);
     }
 
     /// <summary>Each opening makes the page's buttons usable again.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void OnEnable()
     {
-        Button[] buttons = { m_resumeButton, m_settingsButton, m_quitButton };
-        for (int i = 0; i < buttons.Length; i++)
+        foreach (Button button in new[] { m_resumeButton, m_settingsButton, m_quitButton })
         {
-            if (buttons[i] != null)
-            {
-                buttons[i].interactable = true;
-            }
+            button.interactable = true;
         }
     }
 
     private void OnResume()
     {
-        if (GUIManager.instance != null)
-        {
-            GUIManager.instance.ClosePauseMenu();
-        }
-        else
-        {
-            gameObject.SetActive(false);
-        }
+        gameObject.SetActive(false);
     }
 
     private void OnSettings()

@@ -13,10 +13,7 @@ namespace Zorro.Core
     {
         private static T _instance;
 
-        public static T Instance
-        {
-            get { return _instance; }
-        }
+        public static T Instance => _instance;
 
         protected static void SetInstance(T asset)
         {
@@ -35,18 +32,10 @@ public class Item : MonoBehaviour
     public ushort itemID;
     public ItemUIData UIData = new ItemUIData();
 
-    private bool _kinematic;
-
-    public PhotonView photonView
-    {
-        get { return GetComponent<PhotonView>(); }
-    }
+    public PhotonView photonView => GetComponent<PhotonView>();
 
     /// <summary>True once the item has been frozen in place (hanging on a bush, lying on a shelf).</summary>
-    public bool IsKinematic
-    {
-        get { return _kinematic; }
-    }
+    public bool IsKinematic { get; private set; }
 
     public string GetName()
     {
@@ -69,7 +58,7 @@ public class Item : MonoBehaviour
     [PunRPC]
     public void SetKinematicRPC(bool value, Vector3 position, Quaternion rotation)
     {
-        _kinematic = value;
+        IsKinematic = value;
         transform.position = position;
         transform.rotation = rotation;
     }
@@ -97,20 +86,9 @@ public class ItemDatabase : SingletonAsset<ItemDatabase>
             return false;
         }
 
-        for (int pass = 0; pass < 2 && item == null; pass++)
-        {
-            StringComparison comparison = pass == 0 ? StringComparison.Ordinal : StringComparison.OrdinalIgnoreCase;
-            for (int i = 0; i < db.Objects.Count; i++)
-            {
-                Item candidate = db.Objects[i];
-                if (candidate != null && string.Equals(candidate.gameObject.name, prefabName, comparison))
-                {
-                    item = candidate;
-                    break;
-                }
-            }
-        }
-
+        item = db.Objects.Find(candidate => candidate != null && candidate.gameObject.name == prefabName)
+               ?? db.Objects.Find(candidate => candidate != null
+                                               && string.Equals(candidate.gameObject.name, prefabName, StringComparison.OrdinalIgnoreCase));
         return item != null;
     }
 

@@ -24,18 +24,37 @@ public static class Program
     private static readonly Regex _richTags = new Regex("<[^>]+>");
     private static bool _quit;
 
+    /// <summary>A command that can't be carried out; the loop prints its message as an error.</summary>
+    private sealed class CommandError : Exception
+    {
+        public CommandError(string message) : base(message)
+        {
+        }
+    }
+
+    /// <summary>One line of the show listing and the lines below it.</summary>
+    private sealed class Node
+    {
+        public string Text;
+        public bool IsContainer;
+        public List<Node> Kids = new List<Node>();
+    }
+
     public static int Main(string[] args)
     {
-        string gameFolder = args.Length > 0 ? args[0] : Path.Combine(Environment.CurrentDirectory, "game");
-        Paths.SetGameRoot(gameFolder);
+        Paths.SetGameRoot(args.Length > 0 ? args[0] : Path.Combine(Environment.CurrentDirectory, "game"));
         GameSetup.Install();
         Chainloader.ProcessName = ProcessName;
-
         string source = Path.Combine(AppContext.BaseDirectory, "plugin", PluginFile);
         string target = Path.Combine(Paths.PluginPath, PluginFile);
+        if (!File.Exists(source))
+        {
+            Console.WriteLine("error: the built plug-in is missing: " + source);
+            return 1;
+        }
+
         File.Copy(source, target, true);
         Chainloader.LoadPlugins(Assembly.LoadFrom(target));
-
         SceneManager.LoadScene(GameSetup.AirportScene);
         EngineLoop.RunFrames(2);
 
@@ -44,11 +63,9 @@ public static class Program
         {
             line = line.Trim();
             if (line.Length == 0 || line.StartsWith("#", StringComparison.Ordinal))
-            {
                 continue;
-            }
-
             Console.WriteLine("> " + line);
+            int frame = Time.frameCount;
             try
             {
                 Run(Tokenize(line));
@@ -56,23 +73,25 @@ public static class Program
             catch (Exception ex)
             {
                 Exception inner = ex is TargetInvocationException && ex.InnerException != null ? ex.InnerException : ex;
-                Console.WriteLine("error: " + inner.GetType().Name + ": " + inner.Message);
+                Console.WriteLine("error: " + (inner is CommandError ? string.Empty : inner.GetType().Name + ": ") + inner.Message);
             }
+
+            // Every command is followed by at least one frame.
+            if (!_quit && Time.frameCount == frame)
+                EngineLoop.RunFrame();
         }
 
         if (!_quit)
-        {
             EngineLoop.Quit();
-        }
-
         return 0;
     }
 
     private static void Run(List<string> words)
     {
-        string command = words[0].ToLowerInvariant();
-        string rest = words.Count > 1 ? string.Join(" ", words.GetRange(1, words.Count - 1)) : string.Empty;
-        switch (command)
+        string rest = string.Join(" ", words.GetRange(1, words.Count - 1));
+        float dx, dy;
+        int count;
+        switch (words[0].ToLowerInvariant())
         {
             case "scene":
                 LoadScene(rest);
@@ -81,41 +100,30 @@ public static class Program
                 Press(words);
                 break;
             case "click":
-                Click(rest);
+                GameObject go = Find(rest);
+                if (!EventSystem.Click(go))
+                    throw new CommandError("nothing handled the click on \"" + go.name + "\"");
                 break;
             case "type":
                 Type(words);
                 break;
             case "pause":
                 if (GUIManager.instance == null)
-                {
-                    Console.WriteLine("error: the scene has no GUIManager");
-                    return;
-                }
+                    throw new CommandError("the scene has no GUIManager");
                 GUIManager.instance.OpenPauseMenu();
-                EngineLoop.RunFrame();
                 break;
             case "mouse":
-                float dx, dy;
                 if (words.Count != 3 || !float.TryParse(words[1], NumberStyles.Float, CultureInfo.InvariantCulture, out dx)
                     || !float.TryParse(words[2], NumberStyles.Float, CultureInfo.InvariantCulture, out dy))
-                {
-                    Console.WriteLine("error: usage: mouse DX DY");
-                    return;
-                }
+                    throw new CommandError("usage: mouse DX DY");
                 Input.MoveMouseForFrame(dx, dy);
-                EngineLoop.RunFrame();
                 break;
             case "show":
                 Show();
                 break;
             case "frames":
-                int count;
                 if (words.Count != 2 || !int.TryParse(words[1], out count) || count < 0)
-                {
-                    Console.WriteLine("error: usage: frames N");
-                    return;
-                }
+                    throw new CommandError("usage: frames N");
                 EngineLoop.RunFrames(count);
                 break;
             case "quit":
@@ -127,8 +135,7 @@ public static class Program
                 Console.WriteLine("TARGET: an object name, a label's text, or PARENT/CHILD; quote it when it has spaces");
                 break;
             default:
-                Console.WriteLine("error: unknown command \"" + words[0] + "\" (try help)");
-                break;
+                throw new CommandError("unknown command \"" + words[0] + "\" (try help)");
         }
     }
 
@@ -137,178 +144,97 @@ public static class Program
         foreach (string known in new[] { GameSetup.AirportScene, GameSetup.LevelScene })
         {
             if (string.Equals(name, known, StringComparison.OrdinalIgnoreCase))
-            {
                 name = known;
-            }
         }
 
         SceneManager.LoadScene(name);
         if (SceneManager.GetActiveScene().name != name)
-        {
-            Console.WriteLine("error: no scene named \"" + name + "\"");
-            return;
-        }
+            throw new CommandError("no scene named \"" + name + "\"");
 
         // The level spawns during its first frame.
         EngineLoop.RunFrames(3);
         List<string> spawns = SpawnReport.Describe();
         Console.WriteLine("scene " + name + " loaded" + (spawns.Count > 0 ? ", spawns:" : string.Empty));
         foreach (string spawn in spawns)
-        {
             Console.WriteLine("  " + spawn);
-        }
     }
 
     private static void Press(List<string> words)
     {
         List<KeyCode> keys = new List<KeyCode>();
-        for (int i = 1; i < words.Count; i++)
+        foreach (string word in words.GetRange(1, words.Count - 1))
         {
             KeyCode key;
-            if (!Enum.TryParse(words[i], true, out key) || !Enum.IsDefined(typeof(KeyCode), key))
-            {
-                Console.WriteLine("error: no key named \"" + words[i] + "\"");
-                return;
-            }
+            if (!Enum.TryParse(word, true, out key) || !Enum.IsDefined(typeof(KeyCode), key))
+                throw new CommandError("no key named \"" + word + "\"");
             keys.Add(key);
         }
 
         if (keys.Count == 0)
-        {
-            Console.WriteLine("error: usage: press KEY...");
-            return;
-        }
-
+            throw new CommandError("usage: press KEY...");
         Input.PressForFrame(keys.ToArray());
-        EngineLoop.RunFrame();
-    }
-
-    private static void Click(string target)
-    {
-        GameObject go = Find(target);
-        if (go == null)
-        {
-            return;
-        }
-
-        if (!EventSystem.Click(go))
-        {
-            Console.WriteLine("error: nothing handled the click on \"" + go.name + "\"");
-        }
-        EngineLoop.RunFrame();
     }
 
     private static void Type(List<string> words)
     {
         if (words.Count < 2)
-        {
-            Console.WriteLine("error: usage: type TARGET TEXT");
-            return;
-        }
-
+            throw new CommandError("usage: type TARGET TEXT");
         GameObject go = Find(words[1]);
-        if (go == null)
-        {
-            return;
-        }
-
         TMP_InputField field = go.GetComponentInChildren<TMP_InputField>() ?? go.GetComponentInParent<TMP_InputField>();
         if (field == null)
-        {
-            Console.WriteLine("error: \"" + go.name + "\" holds no input field");
-            return;
-        }
-
-        string text = words.Count > 2 ? string.Join(" ", words.GetRange(2, words.Count - 2)) : string.Empty;
+            throw new CommandError("\"" + go.name + "\" holds no input field");
         string fieldName = field.name;
-        if (!field.TypeText(text))
-        {
-            Console.WriteLine("error: the field \"" + fieldName + "\" does not take input");
-        }
-        else
-        {
-            // Read before the frame: the plug-in may rebuild the row, field and all.
-            Console.WriteLine(fieldName + " field: \"" + field.text + "\"");
-        }
-        EngineLoop.RunFrame();
+        if (!field.TypeText(string.Join(" ", words.GetRange(2, words.Count - 2))))
+            throw new CommandError("the field \"" + fieldName + "\" does not take input");
+
+        // Read before the frame: the plug-in may rebuild the row, field and all.
+        Console.WriteLine(fieldName + " field: \"" + field.text + "\"");
     }
 
-    /// <summary>The first active object the target names (whole, else as PARENT/CHILD/...), or null after an error line.</summary>
+    /// <summary>The first active object the target names: as a whole, else as PARENT/CHILD/...</summary>
     private static GameObject Find(string target)
     {
         target = target.Trim();
         if (target.Length == 0)
-        {
-            Console.WriteLine("error: no target given");
-            return null;
-        }
-
+            throw new CommandError("no target given");
         List<Transform> roots = ActiveRoots();
         GameObject found = FindPath(roots, new[] { target }, 0);
         if (found == null && target.IndexOf('/') > 0)
-        {
             found = FindPath(roots, target.Split('/'), 0);
-        }
-
         if (found == null)
-        {
-            Console.WriteLine("error: no active object named \"" + target + "\"");
-        }
+            throw new CommandError("no active object named \"" + target + "\"");
         return found;
     }
 
+    /// <summary>Depth-first from each scope object; a PARENT part tries every match until its CHILD is found.</summary>
     private static GameObject FindPath(List<Transform> scope, string[] parts, int index)
     {
         List<Transform> matches = new List<Transform>();
         foreach (Transform t in scope)
-        {
             CollectMatches(t, parts[index].Trim(), matches);
-        }
-
         foreach (Transform match in matches)
         {
-            if (index == parts.Length - 1)
-            {
-                return match.gameObject;
-            }
-
-            GameObject found = FindPath(ActiveChildren(match), parts, index + 1);
+            GameObject found = index == parts.Length - 1 ? match.gameObject : FindPath(ActiveChildren(match), parts, index + 1);
             if (found != null)
-            {
                 return found;
-            }
         }
         return null;
     }
 
     private static void CollectMatches(Transform t, string target, List<Transform> matches)
     {
-        if (!t.gameObject.activeInHierarchy)
-        {
-            return;
-        }
-
         if (Same(t.name, target) || Same(LabelOf(t), target))
-        {
             matches.Add(t);
-        }
         foreach (Transform child in ActiveChildren(t))
-        {
             CollectMatches(child, target, matches);
-        }
     }
 
     /// <summary>The object's own label text, else that of its first active direct child that is a label.</summary>
     private static string LabelOf(Transform t)
     {
         TMP_Text own = t.GetComponent<TMP_Text>();
-        if (own != null)
-        {
-            return own.text;
-        }
-
-        Transform child = FirstLabelChild(t);
-        return child != null ? child.GetComponent<TMP_Text>().text : null;
+        Transform child = own == null ? FirstLabelChild(t) : null;
+        return own != null ? own.text : child != null ? child.GetComponent<TMP_Text>().text : null;
     }
 
     private static Transform FirstLabelChild(Transform t)
@@ -316,9 +242,7 @@ public static class Program
         foreach (Transform child in ActiveChildren(t))
         {
             if (child.GetComponent<TMP_Text>() != null && child.GetComponent<Selectable>() == null)
-            {
                 return child;
-            }
         }
         return null;
     }
@@ -328,15 +252,14 @@ public static class Program
         return text != null && string.Equals(_richTags.Replace(text, string.Empty).Trim(), target, StringComparison.OrdinalIgnoreCase);
     }
 
+    /// <summary>Active root objects in creation order.</summary>
     private static List<Transform> ActiveRoots()
     {
         List<Transform> roots = new List<Transform>();
         foreach (Transform t in Object.FindObjectsByType<Transform>(FindObjectsSortMode.None))
         {
             if (t.parent == null && t.gameObject.activeInHierarchy)
-            {
                 roots.Add(t);
-            }
         }
         return roots;
     }
@@ -348,18 +271,9 @@ public static class Program
         {
             Transform child = t.GetChild(i);
             if (child != null && child.gameObject.activeInHierarchy)
-            {
                 children.Add(child);
-            }
         }
         return children;
-    }
-
-    private sealed class Node
-    {
-        public string Text;
-        public bool IsContainer;
-        public List<Node> Kids = new List<Node>();
     }
 
     private static void Show()
@@ -368,13 +282,9 @@ public static class Program
         {
             if (root.GetComponentInChildren<Canvas>() == null && root.GetComponentInChildren<Graphic>() == null
                 && root.GetComponentInChildren<Selectable>() == null)
-            {
                 continue;
-            }
-
-            Node node = new Node { Text = Describe(root) ?? root.name, IsContainer = Describe(root) == null };
-            node.Kids = CollectChildren(root);
-            Print(node, 0);
+            string text = Describe(root);
+            Print(new Node { Text = text ?? root.name, IsContainer = text == null, Kids = CollectChildren(root) }, 0);
         }
 
         GUIManager gui = GUIManager.instance;
@@ -392,6 +302,10 @@ public static class Program
         Console.WriteLine(status.ToString());
     }
 
+    /// <summary>
+    /// Widgets below t. A button's or toggle's label goes on its line, a field's insides are not
+    /// listed, and a plain object shows up (as a container) only when a direct child is a widget.
+    /// </summary>
     private static List<Node> CollectChildren(Transform t)
     {
         List<Node> nodes = new List<Node>();
@@ -399,26 +313,13 @@ public static class Program
         foreach (Transform child in ActiveChildren(t))
         {
             if (child == merged)
-            {
                 continue;
-            }
-
             string text = Describe(child);
             List<Node> kids = child.GetComponent<TMP_InputField>() != null ? new List<Node>() : CollectChildren(child);
-            bool directWidget = false;
-            foreach (Transform grandChild in ActiveChildren(child))
-            {
-                directWidget |= Describe(grandChild) != null;
-            }
-
-            if (text != null || directWidget)
-            {
+            if (text != null || ActiveChildren(child).Exists(c => Describe(c) != null))
                 nodes.Add(new Node { Text = text ?? child.name, IsContainer = text == null, Kids = kids });
-            }
             else
-            {
                 nodes.AddRange(kids);
-            }
         }
         return nodes;
     }
@@ -432,34 +333,28 @@ public static class Program
         if (field != null)
         {
             TMP_Text placeholder = field.placeholder as TMP_Text;
-            string shown = field.text.Length == 0 && placeholder != null ? "(" + Clean(placeholder.text) + ")" : "\"" + Clean(field.text) + "\"";
-            return t.name + " field: " + shown + disabled;
+            bool hint = field.text.Length == 0 && placeholder != null;
+            return t.name + " field: " + (hint ? "(" + Clean(placeholder.text) + ")" : "\"" + Clean(field.text) + "\"") + disabled;
         }
 
         Transform label = FirstLabelChild(t);
         string labelText = label != null ? " \"" + Clean(label.GetComponent<TMP_Text>().text) + "\"" : string.Empty;
         Toggle toggle = t.GetComponent<Toggle>();
         if (toggle != null)
-        {
             return t.name + (toggle.isOn ? " [x]" : " [ ]") + labelText + disabled;
-        }
-
         if (t.GetComponent<Button>() != null)
-        {
             return t.name + " button" + labelText + disabled;
-        }
-
         TMP_Text text = t.GetComponent<TMP_Text>();
         return text != null && Clean(text.text).Length > 0 ? t.name + " \"" + Clean(text.text) + "\"" : null;
     }
 
+    /// <summary>Prints a node, two spaces per depth; a few leaf kids go on the node's own line.</summary>
     private static void Print(Node node, int depth)
     {
         string indent = new string(' ', depth * 2);
         if (node.Kids.Count > 0 && node.Kids.Count <= 5 && node.Kids.TrueForAll(k => k.Kids.Count == 0))
         {
-            List<string> parts = node.Kids.ConvertAll(k => k.Text);
-            string inline = indent + node.Text + ": " + string.Join(" | ", parts);
+            string inline = indent + node.Text + ": " + string.Join(" | ", node.Kids.ConvertAll(k => k.Text));
             if (inline.Length <= 130)
             {
                 Console.WriteLine(inline);
@@ -469,9 +364,7 @@ public static class Program
 
         Console.WriteLine(indent + node.Text + (node.IsContainer && node.Kids.Count > 0 ? ":" : string.Empty));
         foreach (Node kid in node.Kids)
-        {
             Print(kid, depth + 1);
-        }
     }
 
     private static string Clean(string text)
@@ -497,9 +390,7 @@ public static class Program
             else if (char.IsWhiteSpace(c) && !quoted)
             {
                 if (started)
-                {
                     words.Add(word.ToString());
-                }
                 word.Clear();
                 started = false;
             }
@@ -511,9 +402,7 @@ public static class Program
         }
 
         if (started)
-        {
             words.Add(word.ToString());
-        }
         return words;
     }
 }

@@ -128,12 +128,13 @@ namespace Photon.Pun
 
         internal static void ReleaseViewId(PhotonView view)
         {
-            if (view == null || view.ViewID == 0)
+            // Called from OnDestroy too, where the view already compares equal to null.
+            PhotonView held;
+            if (ReferenceEquals(view, null) || view.ViewID == 0)
             {
                 return;
             }
 
-            PhotonView held;
             if (_views.TryGetValue(view.ViewID, out held) && ReferenceEquals(held, view))
             {
                 _views.Remove(view.ViewID);
@@ -179,12 +180,9 @@ namespace Photon.Pun
                 throw new ArgumentException("An RPC needs a method name.", nameof(methodName));
             }
 
-            if (target == RpcTarget.Others || target == RpcTarget.OthersBuffered)
-            {
-                return;
-            }
-
-            if (target == RpcTarget.MasterClient && !PhotonNetwork.IsMasterClient && !PhotonNetwork.OfflineMode)
+            bool masterElsewhere = !PhotonNetwork.IsMasterClient && !PhotonNetwork.OfflineMode;
+            if (target == RpcTarget.Others || target == RpcTarget.OthersBuffered
+                || (target == RpcTarget.MasterClient && masterElsewhere))
             {
                 return;
             }

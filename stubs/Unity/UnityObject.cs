@@ -53,9 +53,8 @@ namespace UnityEngine
 
         public override bool Equals(object other)
         {
-            Object o = other as Object;
-            if (ReferenceEquals(other, null) || o != null)
-                return this == o;
+            if (ReferenceEquals(other, null) || other is Object)
+                return this == (Object)other;
             return false;
         }
 
@@ -787,11 +786,11 @@ namespace UnityEngine
                 {
                     foreach (Component c in t.gameObject._components.ToArray())
                         FinishComponent(c);
-                    t.gameObject._destroyed = true;
                     GameObject.All.Remove(t.gameObject);
+                    t.gameObject._destroyed = true;
                 }
                 if (go.transform._parent != null)
-                    go.transform._parent._children.Remove(go.transform);
+                    go.transform._parent._children.RemoveAll(c => ReferenceEquals(c, go.transform));
                 return;
             }
             if (obj is Component comp && !(comp is Transform))
@@ -800,7 +799,7 @@ namespace UnityEngine
                     Deactivate(b, true);
                 FinishComponent(comp);
                 if (comp.gameObject != null)
-                    comp.gameObject._components.Remove(comp);
+                    comp.gameObject._components.RemoveAll(c => ReferenceEquals(c, comp));
                 return;
             }
             obj._destroyed = true;

@@ -161,7 +161,7 @@ namespace UnityEngine
             bool[] before = EngineLoop.ActiveStates(nodes);
             int oldScene = root.gameObject._sceneHandle;
             if (_parent != null)
-                _parent._children.Remove(this);
+                _parent._children.RemoveAll(c => ReferenceEquals(c, this));
             _parent = p;
             if (p != null)
             {
@@ -191,7 +191,7 @@ namespace UnityEngine
 
         public int GetSiblingIndex()
         {
-            return _parent == null ? 0 : _parent._children.IndexOf(this);
+            return _parent == null ? 0 : _parent._children.FindIndex(c => ReferenceEquals(c, this));
         }
 
         public void SetSiblingIndex(int index)
@@ -199,7 +199,7 @@ namespace UnityEngine
             if (_parent == null)
                 return;
             List<Transform> list = _parent._children;
-            list.Remove(this);
+            list.RemoveAll(c => ReferenceEquals(c, this));
             if (index < 0)
                 index = 0;
             if (index > list.Count)
