@@ -318,6 +318,8 @@ namespace PEAKNatureItems
             _propsContent = null;
             _pickerContent = null;
             _pickingPrefab = string.Empty;
+            // The new search fields start empty, so the filters they applied go with the old ones.
+            _listFilter = _detailFilter = _propsFilter = _pickerFilter = string.Empty;
             _poolRows.Clear();
             _lootRows.Clear();
 

@@ -413,7 +413,8 @@ namespace PEAKNatureItems
             }
             catch (Exception ex)
             {
-                GuardSpawn(ex);
+                if (GuardSpawn(ex) != null)
+                    throw;
             }
         }
 
@@ -866,7 +867,8 @@ namespace PEAKNatureItems
             }
             catch (Exception ex)
             {
-                GuardSpawn(ex);
+                if (GuardSpawn(ex) != null)
+                    throw;
             }
         }
 

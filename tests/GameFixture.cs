@@ -6,6 +6,9 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Reflection;
+using System.Runtime.Loader;
+using System.Text.Json;
 using BepInEx;
 using BepInEx.Bootstrap;
 using BepInEx.Logging;
@@ -69,6 +72,9 @@ public sealed class GameFixture : IDisposable
             Frames(1);
             NatureMenu.Toggle();
         }
+        // A fresh menu object, so no page or search text carries over from the last test.
+        NatureMenu.DestroyInstance();
+        NatureMenu.EnsureCreated();
         LootStore.ResetAll();
         Plugin.SetDebug(false);
         Plugin.SetShowPauseMenuButton(true);
@@ -122,6 +128,12 @@ public sealed class GameFixture : IDisposable
     /// </summary>
     public GameObject Find(string target)
     {
+        return FindAll(target).FirstOrDefault();
+    }
+
+    /// <summary>Every active object that a target names, in creation order.</summary>
+    public IEnumerable<GameObject> FindAll(string target)
+    {
         string[] parts = target.Split('/');
         foreach (GameObject go in UnityEngine.Object.FindObjectsByType<Transform>(FindObjectsSortMode.None)
             .Select(t => t.gameObject))
@@ -135,9 +147,8 @@ public sealed class GameFixture : IDisposable
                     next--;
             }
             if (next < 0)
-                return go;
+                yield return go;
         }
-        return null;
     }
 
     private static bool Names(GameObject go, string part)
@@ -164,6 +175,119 @@ public sealed class GameFixture : IDisposable
         Assert.True(go != null, "no active object " + target);
         TMP_InputField field = go.GetComponentInChildren<TMP_InputField>() ?? go.GetComponentInParent<TMP_InputField>();
         Assert.True(field.TypeText(text), "the field took no typing: " + target);
+        Frames(1);
+    }
+
+    /// <summary>The text a target shows: an input field's text, else its (or its first child's) label.</summary>
+    public string Text(string target)
+    {
+        GameObject go = Find(target);
+        Assert.True(go != null, "no active object " + target);
+        TMP_InputField field = go.GetComponent<TMP_InputField>();
+        return field != null ? field.text : go.GetComponentInChildren<TMP_Text>().text;
+    }
+
+    /// <summary>Opens one of the menu's dropdowns and picks an option from its list.</summary>
+    public void Pick(string dropdown, string option)
+    {
+        Click(dropdown);
+        Click("Options/" + option);
+    }
+
+    /// <summary>Opens the menu on a pool's detail page.</summary>
+    public void OpenPool(string pool)
+    {
+        OpenMenu();
+        Click(pool);
+    }
+
+    /// <summary>Opens the menu on a scene prop's picker page.</summary>
+    public void OpenProp(string prop)
+    {
+        OpenMenu();
+        Click("Scene props");
+        Click(prop);
+    }
+
+    /// <summary>The prefab names a spawner's report line lists, in report order.</summary>
+    public static string[] Spawned(List<string> report, string spawner)
+    {
+        string line = report.Single(l => l.StartsWith(spawner + " ("));
+        string items = line.Substring(line.IndexOf("): ") + 3);
+        return items == "(nothing)" ? new string[0] : items.Split(", ");
+    }
+
+    public string PresetPath(string name)
+    {
+        return Path.Combine(PresetFolder, name + ".json");
+    }
+
+    public static JsonElement ReadJson(string path)
+    {
+        using (JsonDocument doc = JsonDocument.Parse(File.ReadAllText(path)))
+            return doc.RootElement.Clone();
+    }
+
+    /// <summary>A pool's entry in one of a saved loot file's lists ("pools" or "vanilla").</summary>
+    public static JsonElement Entry(string path, string list, string pool)
+    {
+        return ReadJson(path).GetProperty(list).EnumerateArray().Single(e => e.GetProperty("pool").GetString() == pool);
+    }
+
+    /// <summary>
+    /// Restarts the game's plug-in in this process: the running one shuts down (its OnDestroy
+    /// saves and unpatches), whileDown runs, a fresh copy of the assembly with fresh statics
+    /// loads through the loader and run runs against it. Afterwards the fresh copy shuts down and
+    /// the original plug-in is loaded again.
+    /// </summary>
+    public void Restart(Action whileDown, Action run)
+    {
+        ShutDown(Plugin.Instance);
+        BaseUnityPlugin fresh = null;
+        try
+        {
+            whileDown?.Invoke();
+            fresh = Chainloader.LoadPlugins(FreshCopy()).Single();
+            Frames(1);
+            run?.Invoke();
+        }
+        finally
+        {
+            if (fresh != null)
+                ShutDown(fresh);
+            Chainloader.LoadPlugins(typeof(Plugin).Assembly);
+            Frames(1);
+        }
+    }
+
+    /// <summary>
+    /// A fresh load of the plug-in's assembly, with fresh statics, from a copy next to it. The copy
+    /// gets its own module id: Harmony finds patch methods by module id and token, so two loads of
+    /// one file would run each other's patches.
+    /// </summary>
+    private static Assembly FreshCopy()
+    {
+        string original = typeof(Plugin).Assembly.Location;
+        byte[] image = File.ReadAllBytes(original);
+        byte[] mvid = typeof(Plugin).Module.ModuleVersionId.ToByteArray();
+        Guid.NewGuid().ToByteArray().CopyTo(image, image.AsSpan().IndexOf(mvid));
+        string path = Path.Combine(Path.GetDirectoryName(original), "PEAKNatureItems.restart-" + Guid.NewGuid().ToString("N") + ".dll");
+        File.WriteAllBytes(path, image);
+        Assembly copy = new AssemblyLoadContext("restart").LoadFromAssemblyPath(path);
+        try
+        {
+            File.Delete(path);
+        }
+        catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException)
+        {
+        }
+        return copy;
+    }
+
+    /// <summary>Destroys a plug-in and lets its deferred destroys run.</summary>
+    private void ShutDown(UnityEngine.Object plugin)
+    {
+        UnityEngine.Object.DestroyImmediate(plugin);
         Frames(1);
     }
 

@@ -569,7 +569,7 @@ namespace UnityEngine
         internal static readonly List<Behaviour> Behaviours = new List<Behaviour>();
         internal static readonly List<Coroutine> Coroutines = new List<Coroutine>();
         private static readonly List<Object> _pendingDestroy = new List<Object>();
-        private static readonly Dictionary<string, MethodInfo> _methods = new Dictionary<string, MethodInfo>();
+        private static readonly Dictionary<(Type, string), MethodInfo> _methods = new Dictionary<(Type, string), MethodInfo>();
 
         public static void RunFrame()
         {
@@ -684,7 +684,7 @@ namespace UnityEngine
 
         private static MethodInfo FindMethod(Type type, string method)
         {
-            string key = type.FullName + "::" + method;
+            (Type, string) key = (type, method);
             MethodInfo found;
             if (_methods.TryGetValue(key, out found))
                 return found;
