@@ -906,7 +906,7 @@ namespace UnityEngine
                     | BindingFlags.DeclaredOnly);
                 foreach (FieldInfo f in fields)
                 {
-                    if (f.IsNotSerialized || f.IsInitOnly && !engineType)
+                    if (f.IsDefined(typeof(NonSerializedAttribute), false) || f.IsInitOnly && !engineType)
                         continue;
                     if (!f.IsPublic && !engineType && f.GetCustomAttribute<SerializeField>() == null)
                         continue;
