@@ -96,9 +96,6 @@ public class PauseMenuMainPage : MonoBehaviour
     public Button m_settingsButton;
     public Button m_quitButton;
 
-    /// <summary>How often the settings button was pressed; there is no settings page here.</summary>
-    public int SettingsRequests { get; private set; }
-
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void Start()
     {
@@ -124,7 +121,6 @@ public class PauseMenuMainPage : MonoBehaviour
 
     private void OnSettings()
     {
-        SettingsRequests++;
         Debug.Log("Settings requested from the pause menu.");
     }
 

@@ -48,28 +48,6 @@ namespace Photon.Pun
             set { _maxViewIds = Math.Max(2, value); }
         }
 
-        /// <summary>Number of view ids currently held by live objects.</summary>
-        public static int ViewIdsInUse
-        {
-            get
-            {
-                int count = 0;
-                foreach (PhotonView view in _views.Values)
-                {
-                    count += view != null ? 1 : 0;
-                }
-
-                return count;
-            }
-        }
-
-        /// <summary>Forgets every allocated id (live views keep their numbers but no longer block them).</summary>
-        public static void ResetViewIds()
-        {
-            _views.Clear();
-            _lastSubId.Clear();
-        }
-
         /// <summary>Makes a prefab instantiable by its name, like PUN's prefab pool.</summary>
         public static void RegisterPrefab(GameObject prefab)
         {
