@@ -94,11 +94,6 @@ namespace UnityEngine
             EngineLoop.QueueDestroy(obj);
         }
 
-        public static void Destroy(Object obj, float delay)
-        {
-            Destroy(obj);
-        }
-
         public static void DestroyImmediate(Object obj)
         {
             if (IsNull(obj))
@@ -539,11 +534,6 @@ namespace UnityEngine
                 if (c.Owner == (object)this)
                     c.Done = true;
             }
-        }
-
-        public static void print(object message)
-        {
-            Debug.Log(message);
         }
     }
 

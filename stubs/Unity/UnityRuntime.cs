@@ -13,7 +13,6 @@ namespace UnityEngine
         public static int frameCount { get; private set; }
         public static float time { get; private set; }
         public static float deltaTime { get { return 1f / 60f; } }
-        public static float unscaledDeltaTime { get { return deltaTime; } }
 
         internal static void BeginFrame()
         {
@@ -62,16 +61,6 @@ namespace UnityEngine
         public static bool GetKeyDown(KeyCode key)
         {
             return _frameKeys.Contains(key);
-        }
-
-        public static bool GetKeyUp(KeyCode key)
-        {
-            return false;
-        }
-
-        public static bool anyKeyDown
-        {
-            get { return _frameKeys.Count > 0; }
         }
 
         public static float GetAxis(string axisName)
@@ -286,12 +275,6 @@ namespace UnityEngine.SceneManagement
     {
         public string name { get; internal set; }
         public int handle { get; internal set; }
-        public bool isLoaded { get; internal set; }
-
-        public bool IsValid()
-        {
-            return handle != 0;
-        }
     }
 
     /// <summary>
@@ -302,7 +285,7 @@ namespace UnityEngine.SceneManagement
     {
         internal const int DontDestroyOnLoadHandle = -1;
         private static readonly Dictionary<string, Action> _builders = new Dictionary<string, Action>(StringComparer.Ordinal);
-        private static readonly List<Scene> _loaded = new List<Scene> { new Scene { name = "Startup", handle = 1, isLoaded = true } };
+        private static readonly List<Scene> _loaded = new List<Scene> { new Scene { name = "Startup", handle = 1 } };
         private static int _nextHandle = 2;
         private static Scene _active = _loaded[0];
 
@@ -342,7 +325,7 @@ namespace UnityEngine.SceneManagement
                 }
                 _loaded.Clear();
             }
-            Scene scene = new Scene { name = sceneName, handle = _nextHandle++, isLoaded = true };
+            Scene scene = new Scene { name = sceneName, handle = _nextHandle++ };
             _loaded.Add(scene);
             if (mode == LoadSceneMode.Single)
                 _active = scene;
@@ -362,7 +345,7 @@ namespace UnityEngine.SceneManagement
                     return s;
             }
             if (handle == DontDestroyOnLoadHandle)
-                return new Scene { name = "DontDestroyOnLoad", handle = handle, isLoaded = true };
+                return new Scene { name = "DontDestroyOnLoad", handle = handle };
             return default(Scene);
         }
     }
