@@ -236,13 +236,15 @@ public sealed class GameFixture : IDisposable
 
     /// <summary>
     /// Restarts the game's plug-in in this process: the running one shuts down (its OnDestroy
-    /// saves and unpatches), whileDown runs, a fresh copy of the assembly with fresh statics
-    /// loads through the loader and run runs against it. Afterwards the fresh copy shuts down and
+    /// saves and unpatches), the game's loot tables go back to none as in a new process, whileDown
+    /// runs, a fresh copy of the assembly with fresh statics loads through the loader and run runs
+    /// against it. Afterwards the fresh copy shuts down and
     /// the original plug-in is loaded again.
     /// </summary>
     public void Restart(Action whileDown, Action run)
     {
         ShutDown(Plugin.Instance);
+        LootData.AllSpawnWeightData = null;
         BaseUnityPlugin fresh = null;
         try
         {

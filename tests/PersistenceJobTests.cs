@@ -68,6 +68,8 @@ public sealed class PersistenceJobTests
             Assert.Contains(_game.LogLines(), line => line.EndsWith("Loaded last-used nature settings from the default preset."));
             _game.Press(KeyCode.LeftControl, KeyCode.N);
             Assert.EndsWith("x3", _game.Text("Shoreline/Meta"));
+            // Vanilla Shoreline spawns two items.
+            Assert.Equal(6, GameFixture.Spawned(_game.LoadLevel(), "Spawner_Shoreline").Length);
         });
     }
 

@@ -30,9 +30,8 @@ public enum Rarity
 
 public class LootData : MonoBehaviour
 {
-    /// <summary>pool -> item id -> weight, filled by PopulateLootData.</summary>
-    public static Dictionary<SpawnPool, Dictionary<ushort, int>> AllSpawnWeightData =
-        new Dictionary<SpawnPool, Dictionary<ushort, int>>();
+    /// <summary>pool -> item id -> weight, filled by PopulateLootData; null until its first call.</summary>
+    public static Dictionary<SpawnPool, Dictionary<ushort, int>> AllSpawnWeightData;
 
     public static Dictionary<Rarity, int> RarityWeights = new Dictionary<Rarity, int>
     {
@@ -62,7 +61,7 @@ public class LootData : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     public static void PopulateLootData()
     {
-        AllSpawnWeightData.Clear();
+        AllSpawnWeightData = new Dictionary<SpawnPool, Dictionary<ushort, int>>();
         ClearCaches();
         ItemDatabase db = ItemDatabase.Instance;
         if (db == null)
@@ -146,7 +145,7 @@ public class LootData : MonoBehaviour
     private static void CachePool(SpawnPool spawnPool)
     {
         Dictionary<ushort, int> merged = new Dictionary<ushort, int>();
-        foreach (KeyValuePair<SpawnPool, Dictionary<ushort, int>> pool in AllSpawnWeightData)
+        foreach (KeyValuePair<SpawnPool, Dictionary<ushort, int>> pool in AllSpawnWeightData ?? new Dictionary<SpawnPool, Dictionary<ushort, int>>())
         {
             bool wanted = pool.Key == spawnPool || (pool.Key != SpawnPool.None && (spawnPool & pool.Key) == pool.Key);
             if (!wanted || pool.Value == null)
