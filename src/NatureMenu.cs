@@ -55,6 +55,7 @@ namespace PEAKNatureItems
         /// IsListeningForHotkey reports true.
         /// </summary>
         private int _listenHotkey; // 0 idle, 1 capturing the base key
+        private int _listenEndFrame = -1;
         private TMP_InputField _listSearch;
         private TMP_InputField _detailSearch;
         private TMP_InputField _propsSearch;
@@ -87,8 +88,12 @@ namespace PEAKNatureItems
 
         public static bool IsOpen => _instance != null && _instance._visible && _instance.gameObject.activeInHierarchy;
 
-        /// <summary>True while the hotkey editor is waiting for a key, so the trigger can stand down.</summary>
-        public static bool IsListeningForHotkey => _instance != null && _instance._listenHotkey != 0;
+        /// <summary>
+        /// True while the hotkey editor is waiting for a key and for the rest of the frame that ends
+        /// the capture, so the trigger can stand down and the captured key does not toggle the menu.
+        /// </summary>
+        public static bool IsListeningForHotkey => _instance != null
+            && (_instance._listenHotkey != 0 || _instance._listenEndFrame == Time.frameCount);
 
         /// <summary>
         /// Creates the single host object once. It survives scene loads and starts inactive, so
@@ -1842,6 +1847,7 @@ namespace PEAKNatureItems
         private void FinishListenMenuKey(KeyCode key)
         {
             _listenHotkey = 0;
+            _listenEndFrame = Time.frameCount;
             // KeyCode.None means cancel: the stored key stays unchanged, but the label and help
             // text are still refreshed.
             if (key != KeyCode.None)

@@ -72,14 +72,15 @@ public sealed class MenuJobTests
     public void HotkeyIsReboundFromTheMenuAndEscCancelsAKeyCapture()
     {
         _game.OpenMenu();
-        _game.Pick("HotkeyRow/Left Ctrl", "Left Alt");
+        _game.Pick("HotkeyRow/Left Ctrl", "None");
         _game.Click("HotkeyRow/N");
         Assert.Equal("Press a key...", _game.Text("HotkeyRow/Btn_N"));
         _game.Press(KeyCode.K);
+        Assert.True(NatureMenu.IsOpen);
         Assert.Equal("K", _game.Text("HotkeyRow/Btn_N"));
         string cfg = File.ReadAllText(_game.CfgPath);
         Assert.Contains("MenuKey = K", cfg);
-        Assert.Contains("MenuModifier = LeftAlt", cfg);
+        Assert.Contains("MenuModifier = None", cfg);
 
         _game.Click("HotkeyRow/K");
         _game.Press(KeyCode.Escape);
@@ -89,7 +90,7 @@ public sealed class MenuJobTests
         _game.Click("Close");
         _game.Press(KeyCode.LeftControl, KeyCode.N);
         Assert.False(NatureMenu.IsOpen);
-        _game.Press(KeyCode.LeftAlt, KeyCode.K);
+        _game.Press(KeyCode.K);
         Assert.True(NatureMenu.IsOpen);
     }
 
