@@ -213,7 +213,8 @@ namespace PEAKNatureItems
                 counts[baseName]++;
             }
 
-            List<string> rows = new List<string>(_items.Count);
+            // The empty-slot sentinel stays the first row, as before the first refresh.
+            List<string> rows = new List<string>(_items.Count + 1) { EmptyLabel };
             // Sort a copy so the order is alphabetical but Id lookup stays intact.
             List<CatalogItem> ordered = _items
                 .OrderBy(i => i.DisplayName, StringComparer.OrdinalIgnoreCase)

@@ -99,10 +99,10 @@ namespace PEAKNatureItems
                 for (int i = 0; i < pool.weights.Count; i++)
                 {
                     var w = pool.weights[i];
-                    // A null entry is skipped, but the separator test uses the index, so a null at
-                    // index 0 leaves a leading ", " before the next entry.
+                    // A null entry is skipped; the separator goes before every entry but the first
+                    // one written, so the array never starts with ", ".
                     if (w == null) continue;
-                    if (i > 0) sb.Append(", ");
+                    if (sb[sb.Length - 1] != '[') sb.Append(", ");
                     sb.Append("{\"id\": ").Append(w.id).Append(", \"weight\": ").Append(w.weight).Append('}');
                 }
             }
@@ -478,12 +478,13 @@ namespace PEAKNatureItems
 
             /// <summary>
             /// Consumes one value of any shape, recursing into nested objects and arrays, so
-            /// unknown keys can be ignored. At end of input it does nothing.
+            /// unknown keys can be ignored. At end of input it throws, so a loop that skips values
+            /// in a truncated file always ends.
             /// </summary>
             public void SkipValue()
             {
                 SkipWs();
-                if (_i >= _s.Length) return;
+                if (_i >= _s.Length) throw new FormatException("Unexpected end of input at " + _i);
                 char c = _s[_i];
                 if (c == '"') { ReadString(); return; }
                 if (c == '{') { _i++; while (true) { SkipWs(); if (TryConsume('}')) break; ReadString(); SkipWs(); Expect(':'); SkipValue(); SkipWs(); TryConsume(','); } return; }

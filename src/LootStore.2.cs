@@ -1047,8 +1047,9 @@ namespace PEAKNatureItems
                 return;
             }
 
-            // After the edits are cleared, IsEdited is false and ApplyToGame would skip this pool.
-            // The snapshot is therefore written straight back to the live table.
+            // After the edits are cleared, IsEdited is false, and ApplyToGame restores such a pool
+            // only when it wrote the pool's edits itself. The snapshot is therefore written
+            // straight back to the live table.
             ClearPoolEdits(pool);
             // If no snapshot exists, one is built from the item database so the restore below has
             // a base to copy.
@@ -1313,11 +1314,19 @@ namespace PEAKNatureItems
             {
                 var pool = NatureCatalog.All[i].Pool;
                 // Unedited pools are skipped, which leaves the game's own populated table in place
-                // for them.
+                // for them. A pool whose edits were written here before and are all undone now
+                // gets its snapshot back, because the live table still holds those edits.
                 if (!IsEdited(pool))
                 {
+                    if (_appliedPools.Remove(pool))
+                    {
+                        RestorePoolFromSnapshot(pool);
+                    }
+
                     continue;
                 }
+
+                _appliedPools.Add(pool);
 
                 Dictionary<ushort, int> live;
                 if (!LootData.AllSpawnWeightData.TryGetValue(pool, out live) || live == null)
@@ -2178,6 +2187,8 @@ namespace PEAKNatureItems
         private static readonly Dictionary<SpawnPool, CopyRollMode> _copyRoll = new Dictionary<SpawnPool, CopyRollMode>();
         private static readonly Dictionary<SpawnPool, int> _copyChance = new Dictionary<SpawnPool, int>();
         private static readonly Dictionary<SpawnPool, CopyVariety> _copyVariety = new Dictionary<SpawnPool, CopyVariety>();
+        /// <summary>Pools whose edits ApplyToGame last wrote into the live tables.</summary>
+        private static readonly HashSet<SpawnPool> _appliedPools = new HashSet<SpawnPool>();
         private static readonly Dictionary<string, int> _fixedMultipliers = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase);
         private static readonly Dictionary<string, string> _fixedReplace = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
         private static readonly Dictionary<string, CopyVariety> _fixedMode = new Dictionary<string, CopyVariety>(StringComparer.OrdinalIgnoreCase);

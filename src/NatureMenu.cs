@@ -246,7 +246,9 @@ namespace PEAKNatureItems
             {
                 Plugin.LogError($"Menu build failed: {ex.Message}");
                 // On a failed build the menu goes back to closed so IsOpen stays false and input
-                // is not blocked behind a broken panel.
+                // is not blocked behind a broken panel. The half-built UI goes too, so the next
+                // open builds it again.
+                TearDownUi();
                 _visible = false;
                 gameObject.SetActive(false);
                 return;

@@ -315,8 +315,10 @@ namespace PEAKNatureItems
                             continue;
                         }
 
-                        // A spot within 0.2 units of an existing item counts as taken.
-                        if (NearAny(spot.position, avoid, 0.2f))
+                        // A spot within 0.2 units of an existing item counts as taken. It is
+                        // judged where a copy there would stand, since vine and ground items sit
+                        // off the spot itself; a spot with no pose could take no copy anyway.
+                        if (!TrySpotPose(host, spot, style, out Vector3 pose, out Quaternion _) || NearAny(pose, avoid, 0.2f))
                         {
                             continue;
                         }
@@ -457,13 +459,14 @@ namespace PEAKNatureItems
 
                 try
                 {
-                    // A failed destroy is routed through GuardSpawn and the slot still points to
-                    // the fresh item.
+                    // A failed destroy is routed through GuardSpawn: after a viewID error the slot
+                    // still points to the fresh item, and any other error is rethrown.
                     PhotonNetwork.Destroy(old);
                 }
                 catch (Exception ex)
                 {
-                    GuardSpawn(ex);
+                    if (GuardSpawn(ex) != null)
+                        throw;
                 }
 
                 spawned[i] = fresh;

@@ -133,9 +133,8 @@ namespace PEAKNatureItems
 
             Vector3[] c = new Vector3[4];
             field.GetWorldCorners(c); // 0=BL,1=TL,2=TR,3=BR in world space
-            // Corners 0 and 1 are bottom-left and top-left, so this is the midpoint of the field's
-            // left edge, not its top centre.
-            Vector3 topCenter = (c[0] + c[1]) * 0.5f;
+            // Corners 1 and 2 are top-left and top-right, so this is the field's top centre.
+            Vector3 topCenter = (c[1] + c[2]) * 0.5f;
 
             list.anchorMin = list.anchorMax = new Vector2(0.5f, 0.5f);
             list.pivot = new Vector2(0.5f, 1f); // grows downward from field

@@ -87,7 +87,6 @@ namespace PEAKNatureItems
             var tmp = go.AddComponent<TextMeshProUGUI>();
             tmp.text = text ?? string.Empty;
             tmp.fontSize = fontSize;
-            tmp.fontStyle = style;
             tmp.alignment = align;
             tmp.color = Cream;
             tmp.raycastTarget = false;
@@ -95,6 +94,8 @@ namespace PEAKNatureItems
             tmp.overflowMode = TextOverflowModes.Overflow;
             tmp.maskable = true;
             ApplyFont(tmp);
+            // Set after ApplyFont, which resets the style to Normal.
+            tmp.fontStyle = style;
             return tmp;
         }
 

@@ -4,6 +4,7 @@
 using System.Collections.Generic;
 using System.Linq;
 using System.Text.Json;
+using PEAKNatureItems;
 using TMPro;
 using UnityEngine;
 using Xunit;
@@ -38,7 +39,11 @@ public sealed class PoolJobTests
     [Fact]
     public void TickingUntickingAndWeightsAreSavedAndTheNextLevelRollsFollowThem()
     {
+        _game.LoadLevel();
         _game.OpenPool("Thicket");
+        _game.Click("Dusk Berry/CheckBox");
+        _game.Click("Dusk Berry/CheckBox");
+        Assert.Equal(25, LootData.AllSpawnWeightData[SpawnPool.Thicket][7]);
         _game.Click("Banded Stone/CheckBox");
         Assert.Equal("15", _game.Text("Banded Stone/Number"));
         _game.Type("Banded Stone/Number", "40");
@@ -90,15 +95,26 @@ public sealed class PoolJobTests
         _game.Type("Num_Items_per_roll__1_8_", "3");
         _game.Click("Back");
         Assert.EndsWith("x3", _game.Text("Shoreline/Meta"));
+        _game.Click("Meadow");
+        _game.Type("Num_Items_per_roll__1_8_", "2");
+        _game.Pick("CopyRow/Vanilla", "Every attach point");
 
         Assert.Equal(6, GameFixture.Spawned(_game.LoadLevel(), "Spawner_Shoreline").Length);
+        // Every spot holds an original, so the copies go around them, never onto them.
+        List<Vector3> meadow = Object.FindObjectsByType<GroundPlaceSpawner>(FindObjectsSortMode.None)
+            .Single(s => s.name == "GroundSpawner_Meadow").SpawnTracker.GetLiveItems().Select(v => v.transform.position).ToList();
+        Assert.Equal(8, meadow.Distinct().Count());
     }
 
     [Fact]
     public void ACustomSpawnChanceOfZeroSpawnsNothing()
     {
         _game.OpenPool("Meadow");
-        _game.Pick("ChanceRow/Vanilla", "Custom %");
+        _game.Click("ChanceRow/Vanilla");
+        var field = new Vector3[4];
+        ((RectTransform)ChoiceDropdown.OpenInstance.transform).GetWorldCorners(field);
+        Assert.Equal((field[1] + field[2]) * 0.5f, ChoiceDropdown.OpenInstance.ListRoot.transform.position);
+        _game.Click("Options/Custom %");
         _game.Type("ChanceRow/Number", "0");
         _game.Click("Back");
         Assert.EndsWith("0%", _game.Text("Meadow/Meta"));

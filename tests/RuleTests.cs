@@ -1,6 +1,6 @@
 // The rules the jobs rest on: SpawnDeal's shuffled bag and weighted draw, LootJson's round trip
-// and a malformed file, PresetStore's name rules and refusals, NatureCatalog's pool rules and
-// name guess, ItemCatalog's name resolving and the multiplier clamp.
+// and a malformed or truncated file, PresetStore's name rules and refusals, NatureCatalog's pool
+// rules and name guess, ItemCatalog's name resolving and the multiplier clamp.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -89,6 +89,10 @@ public sealed class RuleTests
 
         Assert.Throws<FormatException>(() => LootJson.FromJson("{\"pools\": [{\"pool\": \"Thicket\", \"multiplier\": 1.5}]}"));
         Assert.Throws<FormatException>(() => LootJson.FromJson("{\"pools\": [{\"pool\": \"Thicket"));
+        Assert.Throws<FormatException>(() => LootJson.FromJson("{\"extra\": [1, "));
+        Assert.Throws<FormatException>(() => LootJson.FromJson("{\"fixed\": [{\"prefab\": \"Flare\", \"picks\": ["));
+        var gap = new SavedLootFile { pools = new List<SavedPool> { new SavedPool { pool = "Thicket", weights = new List<SavedWeight> { null, new SavedWeight { id = 6, weight = 70 } } } } };
+        Assert.Equal(6, LootJson.FromJson(LootJson.ToJson(gap)).pools[0].weights.Single().id);
         SavedLootFile lenient = LootJson.FromJson("{\"extra\": {\"a\": [1, true, null]}, \"fixed\": [{\"prefab\": \"Flare\", \"picks\": [\"Lantern\"]}]}");
         Assert.Equal(100, lenient.fixedSpawners[0].picks[0].weight);
         Assert.Empty(LootJson.FromJson("  ").pools);
@@ -147,6 +151,7 @@ public sealed class RuleTests
     public void ItemCatalogResolvesNamesFoldedNamesIdsAndPrefabNames()
     {
         Assert.True(ItemCatalog.IsReady);
+        Assert.Equal(ItemCatalog.EmptyLabel, ItemCatalog.DropdownNames[0]);
         foreach (string typed in new[] { "Crimson Berry", "crimson-berry", "6", "Berry Crimson", " CRIMSON BERRY " })
         {
             Assert.True(ItemCatalog.TryResolveCatalog(typed, out CatalogItem item), typed);
