@@ -4,7 +4,6 @@ using HarmonyLib;
 using Peak;
 using Photon.Pun;
 using UnityEngine;
-using Random = UnityEngine.Random;
 
 namespace PEAKNatureItems
 {

@@ -1,8 +1,4 @@
 using System;
-using BepInEx;
-using BepInEx.Configuration;
-using Peak.Afflictions;
-using Photon.Pun;
 using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.UI;

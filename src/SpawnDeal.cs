@@ -1,10 +1,5 @@
 using System;
 using System.Collections.Generic;
-using BepInEx;
-using BepInEx.Logging;
-using HarmonyLib;
-using UnityEngine;
-using Object = UnityEngine.Object;
 
 namespace PEAKNatureItems
 {

@@ -1,18 +1,8 @@
-// Stand-in for the game's helper functions, guidebook page picker and afflictions namespace,
-// written for this project.
+// Stand-in for the game's helper functions and guidebook page picker, written for this project.
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using UnityEngine;
 using Random = UnityEngine.Random;
-
-namespace Peak.Afflictions
-{
-    /// <summary>Only named by a using directive in the plug-in; a status effect on a character.</summary>
-    public abstract class Affliction
-    {
-        public float totalTime;
-    }
-}
 
 public static class HelperFunctions
 {

@@ -2,7 +2,6 @@
 // is drawn or laid out: graphics and layout components keep the values set on them. Buttons
 // and toggles react to pointer clicks, and EventSystem.Click delivers a click to every
 // IPointerClickHandler on the clicked object, as Unity's event system does.
-using System;
 using UnityEngine.Events;
 using UnityEngine.EventSystems;
 
