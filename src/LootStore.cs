@@ -557,11 +557,11 @@ namespace PEAKNatureItems
                 // The caller's list is stored as is, so later changes to that list also change the
                 // stored picks.
                 _fixedPicks[prefabName] = picks;
-                Dictionary<string, int> weights2;
-                if (!_fixedWeights.TryGetValue(prefabName, out weights2) || weights2 == null)
+                Dictionary<string, int> weights;
+                if (!_fixedWeights.TryGetValue(prefabName, out weights) || weights == null)
                 {
-                    weights2 = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase);
-                    _fixedWeights[prefabName] = weights2;
+                    weights = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase);
+                    _fixedWeights[prefabName] = weights;
                 }
 
                 var inList = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
@@ -570,9 +570,9 @@ namespace PEAKNatureItems
                 {
                     if (string.IsNullOrEmpty(picks[i])) { i++; continue; }
                     inList.Add(picks[i]);
-                    if (!weights2.ContainsKey(picks[i]))
+                    if (!weights.ContainsKey(picks[i]))
                     {
-                        weights2[picks[i]] = DefaultFixedWeight;
+                        weights[picks[i]] = DefaultFixedWeight;
                     }
 
                     i++;
@@ -581,7 +581,7 @@ namespace PEAKNatureItems
                 // Weights for items no longer in the list are pruned. They are gathered first
                 // because the map cannot change during enumeration.
                 var orphan = new List<string>();
-                foreach (var key in weights2.Keys)
+                foreach (var key in weights.Keys)
                 {
                     if (!inList.Contains(key))
                     {
@@ -591,7 +591,7 @@ namespace PEAKNatureItems
 
                 for (int k = 0; k < orphan.Count; k++)
                 {
-                    weights2.Remove(orphan[k]);
+                    weights.Remove(orphan[k]);
                 }
             }
 
@@ -757,22 +757,22 @@ namespace PEAKNatureItems
             var items = GetEffectiveItems(pool);
             for (int i = 0; i < items.Count; i++)
             {
-                var LootEntry = items[i];
+                var entry = items[i];
                 // Entries with no positive weight, and ids missing from the item database, are
                 // left out. Names are the items' game object names.
-                if (LootEntry == null || LootEntry.Weight <= 0)
+                if (entry == null || entry.Weight <= 0)
                 {
                     continue;
                 }
 
                 Item it;
-                if (!ItemDatabase.TryGetItem(LootEntry.Id, out it) || it == null || it.gameObject == null)
+                if (!ItemDatabase.TryGetItem(entry.Id, out it) || it == null || it.gameObject == null)
                 {
                     continue;
                 }
 
                 names.Add(it.gameObject.name);
-                weights.Add(LootEntry.Weight);
+                weights.Add(entry.Weight);
             }
 
             // The third argument is true only for CopyVariety.NewItem.
@@ -819,8 +819,8 @@ namespace PEAKNatureItems
             CatalogItem c;
             if (string.IsNullOrEmpty(prefabName)) return null;
             if (ItemCatalog.TryResolveCatalog(prefabName, out c) && c != null && c.Prefab != null) return c.Prefab.gameObject;
-            Item ix;
-            if (ItemDatabase.TryGetItem(prefabName, out ix) && ix != null) return ix.gameObject;
+            Item item;
+            if (ItemDatabase.TryGetItem(prefabName, out item) && item != null) return item.gameObject;
             return null;
         }
 
@@ -1433,11 +1433,11 @@ namespace PEAKNatureItems
             if (_vanilla.TryGetValue(pool, out vanilla) && vanilla != null
                 && vanilla.TryGetValue(id, out vw) && vw == weight)
             {
-                Dictionary<ushort, int> ovRm;
-                if (_overrides.TryGetValue(pool, out ovRm) && ovRm != null)
+                Dictionary<ushort, int> overrides;
+                if (_overrides.TryGetValue(pool, out overrides) && overrides != null)
                 {
-                    ovRm.Remove(id);
-                    if (ovRm.Count == 0)
+                    overrides.Remove(id);
+                    if (overrides.Count == 0)
                     {
                         _overrides.Remove(pool);
                     }
@@ -2022,7 +2022,7 @@ namespace PEAKNatureItems
                 if (string.IsNullOrEmpty(name)) continue;
                 int mult = GetFixedMultiplier(name);
                 var repl = GetFixedReplacement(name);
-                CopyVariety mx = GetFixedMode(name);
+                CopyVariety mode = GetFixedMode(name);
                 List<SavedPick> picksOut = null;
                 List<string> picks;
                 if (_fixedPicks.TryGetValue(name, out picks) && picks != null && picks.Count > 0)
@@ -2042,7 +2042,7 @@ namespace PEAKNatureItems
                     }
                 }
 
-                if (mult <= 1 && string.IsNullOrEmpty(repl) && mx == CopyVariety.Same && (picksOut == null || picksOut.Count == 0))
+                if (mult <= 1 && string.IsNullOrEmpty(repl) && mode == CopyVariety.Same && (picksOut == null || picksOut.Count == 0))
                 {
                     continue;
                 }
@@ -2052,7 +2052,7 @@ namespace PEAKNatureItems
                     prefab = name,
                     multiplier = mult,
                     replace = repl,
-                    mix = (int)mx,
+                    mix = (int)mode,
                     picks = picksOut
                 });
             }
@@ -2075,7 +2075,7 @@ namespace PEAKNatureItems
                 if (sf.mix == 1 || sf.mix == 2) _fixedMode[sf.prefab] = (CopyVariety)sf.mix;
                 if (sf.picks != null && sf.picks.Count > 0)
                 {
-                    var list2 = new List<string>();
+                    var picks = new List<string>();
                     var map = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase);
                     for (int k = 0; k < sf.picks.Count; k++)
                     {
@@ -2085,14 +2085,14 @@ namespace PEAKNatureItems
                             continue;
                         }
 
-                        list2.Add(p.name);
+                        picks.Add(p.name);
                         int w = p.weight > 0 ? Mathf.Clamp(p.weight, 1, 9999) : DefaultFixedWeight;
                         map[p.name] = w;
                     }
 
-                    if (list2.Count > 0)
+                    if (picks.Count > 0)
                     {
-                        _fixedPicks[sf.prefab] = list2;
+                        _fixedPicks[sf.prefab] = picks;
                         _fixedWeights[sf.prefab] = map;
                     }
                 }

@@ -162,7 +162,7 @@ namespace PEAKNatureItems
                 return SpawnPool.None;
 
             int known = 0;
-            SpawnPool first = SpawnPool.None;
+            SpawnPool primary = SpawnPool.None;
             int count = 0;
 
             for (int i = 0; i < _entries.Count; i++)
@@ -173,7 +173,7 @@ namespace PEAKNatureItems
                 {
                     count++;
                     // With several matches the last in display-name order is kept.
-                    first = pool;
+                    primary = pool;
                 }
             }
 
@@ -187,7 +187,7 @@ namespace PEAKNatureItems
             }
 
             multiple = count > 1;
-            return first;
+            return primary;
         }
 
         private static bool _loggedMulti;

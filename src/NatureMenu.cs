@@ -494,8 +494,8 @@ namespace PEAKNatureItems
             var spawnHl = NatureUi.AddHorizontalLayout(spawnRow, 8f);
             spawnHl.childAlignment = TextAnchor.MiddleLeft;
             var spawnLbl = NatureUi.CreateLabel(spawnRow.transform, "ChanceLbl", "Spawn chance", 16f, FontStyles.Normal, TextAlignmentOptions.Left);
-            var spawnLbl_L = spawnLbl.gameObject.AddComponent<LayoutElement>();
-            spawnLbl_L.minWidth = 130f; spawnLbl_L.preferredWidth = 130f; spawnLbl_L.flexibleWidth = 0f;
+            var spawnLblLayout = spawnLbl.gameObject.AddComponent<LayoutElement>();
+            spawnLblLayout.minWidth = 130f; spawnLblLayout.preferredWidth = 130f; spawnLblLayout.flexibleWidth = 0f;
             _spawnChanceMode = NatureUi.CreateChoiceDropdown(
                 spawnRow.transform, new[] { "Vanilla", "Custom %" }, new[] { 0, 1 }, 0, OnSpawnChanceMode, 150f);
             _spawnChanceField = NatureUi.CreateNumberField(
@@ -507,8 +507,8 @@ namespace PEAKNatureItems
             var copyHl = NatureUi.AddHorizontalLayout(copyRow, 8f);
             copyHl.childAlignment = TextAnchor.MiddleLeft;
             var copyLbl = NatureUi.CreateLabel(copyRow.transform, "CopyLbl", "Copy roll", 16f, FontStyles.Normal, TextAlignmentOptions.Left);
-            var copyLbl_L = copyLbl.gameObject.AddComponent<LayoutElement>();
-            copyLbl_L.minWidth = 130f; copyLbl_L.preferredWidth = 130f; copyLbl_L.flexibleWidth = 0f;
+            var copyLblLayout = copyLbl.gameObject.AddComponent<LayoutElement>();
+            copyLblLayout.minWidth = 130f; copyLblLayout.preferredWidth = 130f; copyLblLayout.flexibleWidth = 0f;
             _copyRollDrop = NatureUi.CreateChoiceDropdown(
                 copyRow.transform,
                 new[] { "Vanilla", "Custom %", "Every attach point" },
@@ -519,16 +519,16 @@ namespace PEAKNatureItems
             _copyChanceField = NatureUi.CreateNumberField(
                 copyRow.transform, "100", OnCopyChanceEdited, 72f, 34f);
 
-            var everyRow = new GameObject("EachRow", typeof(RectTransform));
-            everyRow.transform.SetParent(_detailPage.transform, false);
-            NatureUi.MakeNonCollapsing(everyRow, 40f, flexible: 0f);
-            var everyHl = NatureUi.AddHorizontalLayout(everyRow, 8f);
-            everyHl.childAlignment = TextAnchor.MiddleLeft;
-            var everyLbl = NatureUi.CreateLabel(everyRow.transform, "EachLbl", "Each copy", 16f, FontStyles.Normal, TextAlignmentOptions.Left);
-            var everyLbl_L = everyLbl.gameObject.AddComponent<LayoutElement>();
-            everyLbl_L.minWidth = 130f; everyLbl_L.preferredWidth = 130f; everyLbl_L.flexibleWidth = 0f;
+            var eachRow = new GameObject("EachRow", typeof(RectTransform));
+            eachRow.transform.SetParent(_detailPage.transform, false);
+            NatureUi.MakeNonCollapsing(eachRow, 40f, flexible: 0f);
+            var eachHl = NatureUi.AddHorizontalLayout(eachRow, 8f);
+            eachHl.childAlignment = TextAnchor.MiddleLeft;
+            var eachLbl = NatureUi.CreateLabel(eachRow.transform, "EachLbl", "Each copy", 16f, FontStyles.Normal, TextAlignmentOptions.Left);
+            var eachLblLayout = eachLbl.gameObject.AddComponent<LayoutElement>();
+            eachLblLayout.minWidth = 130f; eachLblLayout.preferredWidth = 130f; eachLblLayout.flexibleWidth = 0f;
             _eachCopyDrop = NatureUi.CreateChoiceDropdown(
-                everyRow.transform, new[] { "Same item", "Mix", "New item" },
+                eachRow.transform, new[] { "Same item", "Mix", "New item" },
                 new[] { 0, 1, 2 }, 0,
                 OnEachCopyPicked, 200f);
 
@@ -857,9 +857,9 @@ namespace PEAKNatureItems
             if (enabled && total > 0)
                 odds = (entry.Weight * 100f / total).ToString("0.#") + "%";
 
-            var odds_label = NatureUi.CreateLabel(go.transform, "Odds", odds, 15f, FontStyles.Normal, TextAlignmentOptions.Right);
-            odds_label.color = NatureUi.CreamDim;
-            var oddsLayout = odds_label.gameObject.AddComponent<LayoutElement>();
+            var oddsLabel = NatureUi.CreateLabel(go.transform, "Odds", odds, 15f, FontStyles.Normal, TextAlignmentOptions.Right);
+            oddsLabel.color = NatureUi.CreamDim;
+            var oddsLayout = oddsLabel.gameObject.AddComponent<LayoutElement>();
             oddsLayout.preferredWidth = 70f;
             oddsLayout.minWidth = 70f;
             oddsLayout.flexibleWidth = 0f;
@@ -876,7 +876,7 @@ namespace PEAKNatureItems
             row.EnabledToggle = toggle;
             row.WeightField = weight;
             row.NameLabel = name;
-            row.OddsLabel = odds_label;
+            row.OddsLabel = oddsLabel;
             return row;
         }
 
@@ -1025,8 +1025,8 @@ namespace PEAKNatureItems
             var modeHl = NatureUi.AddHorizontalLayout(modeRow, 8f);
             modeHl.childAlignment = TextAnchor.MiddleLeft;
             var modeLbl = NatureUi.CreateLabel(modeRow.transform, "ModeLbl", "Mode", 16f, FontStyles.Normal, TextAlignmentOptions.Left);
-            var modeLbl_L = modeLbl.gameObject.AddComponent<LayoutElement>();
-            modeLbl_L.minWidth = 130f; modeLbl_L.preferredWidth = 130f; modeLbl_L.flexibleWidth = 0f;
+            var modeLblLayout = modeLbl.gameObject.AddComponent<LayoutElement>();
+            modeLblLayout.minWidth = 130f; modeLblLayout.preferredWidth = 130f; modeLblLayout.flexibleWidth = 0f;
             modeLbl.color = NatureUi.CreamDim;
             _propModeDrop = NatureUi.CreateChoiceDropdown(
                 modeRow.transform, new[] { "Same item", "Mix", "New item" },

@@ -260,13 +260,13 @@ namespace PEAKNatureItems
                 // The name is read before rerolling so the deal records the item the spawner
                 // actually rolled.
                 string prefabName = FirstSpawnedName(spawned);
-                SpawnPool reroll = NatureCatalog.ResolveForRoll(host);
-                CopyVariety varietyMode = NatureCatalog.IsNaturePool(reroll)
-                    ? LootStore.GetCopyVariety(reroll) : CopyVariety.Same;
+                SpawnPool rollPool = NatureCatalog.ResolveForRoll(host);
+                CopyVariety varietyMode = NatureCatalog.IsNaturePool(rollPool)
+                    ? LootStore.GetCopyVariety(rollPool) : CopyVariety.Same;
                 SpawnDeal deal = null;
                 if (varietyMode != CopyVariety.Same)
                 {
-                    deal = LootStore.BeginPoolDeal(reroll, varietyMode);
+                    deal = LootStore.BeginPoolDeal(rollPool, varietyMode);
                     if (deal != null)
                     {
                         deal.NoteUsed(prefabName);
@@ -763,14 +763,14 @@ namespace PEAKNatureItems
                         continue;
                     }
 
-                    Vector3 buddy = seed.transform.position;
-                    Quaternion buddyRotation = seed.transform.rotation;
+                    Vector3 seedPosition = seed.transform.position;
+                    Quaternion seedRotation = seed.transform.rotation;
                     for (int copy = 1; copy <= extra; copy++)
                     {
                         try
                         {
-                            Vector3 at = buddy + RingOffset(copy, extra);
-                            Quaternion rotation = buddyRotation;
+                            Vector3 at = seedPosition + RingOffset(copy, extra);
+                            Quaternion rotation = seedRotation;
                             Vector3 instantiateAt = at;
                             bool onGround = false;
                             RaycastHit hit = default(RaycastHit);

@@ -176,8 +176,8 @@ namespace PEAKNatureItems
 
             // SetToggleInteractable finds this child by the name "Label", so renaming it stops the
             // dimming.
-            var label_ = CreateLabel(go.transform, "Label", label, 16f, FontStyles.Normal, TextAlignmentOptions.Left);
-            var labelLayout = label_.gameObject.AddComponent<LayoutElement>();
+            var labelText = CreateLabel(go.transform, "Label", label, 16f, FontStyles.Normal, TextAlignmentOptions.Left);
+            var labelLayout = labelText.gameObject.AddComponent<LayoutElement>();
             labelLayout.minWidth = 120f;
             labelLayout.preferredWidth = 220f;
             labelLayout.flexibleWidth = 1f;
