@@ -115,9 +115,7 @@ namespace PEAKNatureItems
                 added++;
             }
 
-            if (added > 0)
-                BuildDropdownNames();
-            else if (structureChanged)
+            if (added > 0 || structureChanged)
                 BuildDropdownNames();
 
             // Ready needs at least one row, so an empty database keeps the coroutine polling.

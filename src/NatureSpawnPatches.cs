@@ -540,7 +540,7 @@ namespace PEAKNatureItems
 
             if (style == AttachStyle.Ground)
             {
-                if (!Physics.Raycast(spot.position, -host.transform.up, out RaycastHit hit, 100f, (int)HelperFunctions.GetMask(HelperFunctions.LayerType.TerrainMap)))
+                if (!Physics.Raycast(spot.position, -host.transform.up, out RaycastHit hit, 100f, HelperFunctions.GetMask(HelperFunctions.LayerType.TerrainMap)))
                 {
                     return false;
                 }
@@ -735,10 +735,10 @@ namespace PEAKNatureItems
                 // Uses the prefab name from before any swap, so the fixed-mode lookup and the
                 // replacement pool are keyed by the authored item.
                 string canonical = SourcePrefabName(host,
-                    (host as SingleItemSpawner != null && ((SingleItemSpawner)host).prefab != null)
-                        ? ((SingleItemSpawner)host).prefab.name
-                        : (host is Spawner && ((Spawner)host).spawnedObjectPrefab != null
-                            ? ((Spawner)host).spawnedObjectPrefab.name : null));
+                    (host is SingleItemSpawner single && single.prefab != null)
+                        ? single.prefab.name
+                        : (host is Spawner spawner && spawner.spawnedObjectPrefab != null
+                            ? spawner.spawnedObjectPrefab.name : null));
                 bool replaceFixed = LootStore.GetFixedMode(canonical) != CopyVariety.Same;
                 List<PhotonView> added = new List<PhotonView>(baseCount * extra);
                 for (int i = 0; i < baseCount; i++)
@@ -773,7 +773,7 @@ namespace PEAKNatureItems
                             Quaternion rotation = seedRotation;
                             Vector3 instantiateAt = at;
                             bool onGround = false;
-                            RaycastHit hit = default(RaycastHit);
+                            RaycastHit hit;
                             if (RayTerrain(at, out hit))
                             {
                                 instantiateAt = hit.point;
@@ -836,8 +836,7 @@ namespace PEAKNatureItems
                         {
                             // Only errors whose message mentions viewID are absorbed; any other
                             // error is rethrown to the outer catch.
-                            Exception rethrow = GuardSpawn(inner);
-                            if (rethrow != null)
+                            if (GuardSpawn(inner) != null)
                             {
                                 throw;
                             }
@@ -856,15 +855,10 @@ namespace PEAKNatureItems
                     tracker.TrackSpawnedItems(added);
                 }
 
-                string prefabForLog = SourcePrefabName(host,
-                    (host as SingleItemSpawner != null && ((SingleItemSpawner)host).prefab != null)
-                        ? ((SingleItemSpawner)host).prefab.name
-                        : (host is Spawner && ((Spawner)host).spawnedObjectPrefab != null
-                            ? ((Spawner)host).spawnedObjectPrefab.name : null));
                 // The multiplier log line is written once per source prefab.
-                if (added.Count > 0 && !string.IsNullOrEmpty(prefabForLog) && _loggedFixed.Add(prefabForLog))
+                if (added.Count > 0 && !string.IsNullOrEmpty(canonical) && _loggedFixed.Add(canonical))
                 {
-                    Plugin.LogInfo("[PNI] " + prefabForLog + " x" + multiplier + " (" + added.Count + " extra)");
+                    Plugin.LogInfo("[PNI] " + canonical + " x" + multiplier + " (" + added.Count + " extra)");
                 }
             }
             catch (Exception ex)
@@ -891,7 +885,7 @@ namespace PEAKNatureItems
         /// </summary>
         private static bool RayTerrain(Vector3 around, out RaycastHit hit)
         {
-            int mask = (int)HelperFunctions.GetMask(HelperFunctions.LayerType.TerrainMap);
+            int mask = HelperFunctions.GetMask(HelperFunctions.LayerType.TerrainMap);
             Vector3 origin = around + Vector3.up * 2f;
             if (Physics.Raycast(origin, Vector3.down, out hit, 8f, mask))
             {
