@@ -166,13 +166,13 @@ namespace PEAKNatureItems
         {
             if (_spawnChance.TryGetValue(pool, out percent))
             {
-                // The stored value is clamped to 0 to 100 (DefaultFixedWeight is 100). Untouched
-                // pools report 100 and return false.
-                percent = Mathf.Clamp(percent, 0, DefaultFixedWeight);
+                // The stored value is clamped to 0 to 100. Untouched pools report 100 and return
+                // false.
+                percent = Mathf.Clamp(percent, 0, 100);
                 return true;
             }
 
-            percent = DefaultFixedWeight;
+            percent = 100;
             return false;
         }
 
@@ -255,7 +255,7 @@ namespace PEAKNatureItems
         }
 
         /// <summary>
-        /// The result is always between 1 and 8, which matches MaxMultiplier.
+        /// The result is always between 1 and MaxMultiplier.
         /// </summary>
         public static int ClampMultiplier(int value)
         {
@@ -264,9 +264,9 @@ namespace PEAKNatureItems
                 return 1;
             }
 
-            if (value > 8)
+            if (value > MaxMultiplier)
             {
-                return 8;
+                return MaxMultiplier;
             }
 
             return value;
@@ -1289,17 +1289,9 @@ namespace PEAKNatureItems
             // The capture from the live tables runs first. The item database scan then fills only
             // pools that still have no snapshot. Both always run, and the file is saved when
             // either one added a snapshot.
-            bool changed = CaptureMissingFromLive();
-            if (!changed)
-            {
-                changed = BuildMissingFromItems();
-            }
-            else
-            {
-                BuildMissingFromItems();
-            }
-
-            if (changed) Save();
+            bool captured = CaptureMissingFromLive();
+            bool built = BuildMissingFromItems();
+            if (captured || built) Save();
             ApplyToGame();
         }
 
@@ -1858,7 +1850,7 @@ namespace PEAKNatureItems
                             var sw = sp.weights[w];
                             // Ids outside the ushort range and weights of zero or less are skipped
                             // instead of being cast or stored.
-                            if (sw == null || sw.id < 0 || sw.id > 65535 || sw.weight <= 0)
+                            if (sw == null || sw.id < 0 || sw.id > ushort.MaxValue || sw.weight <= 0)
                             {
                                 continue;
                             }
@@ -1876,7 +1868,7 @@ namespace PEAKNatureItems
                         for (int w = 0; w < sp.weights.Count; w++)
                         {
                             var sw = sp.weights[w];
-                            if (sw == null || sw.id < 0 || sw.id > 65535 || sw.weight <= 0)
+                            if (sw == null || sw.id < 0 || sw.id > ushort.MaxValue || sw.weight <= 0)
                             {
                                 continue;
                             }
@@ -1890,7 +1882,7 @@ namespace PEAKNatureItems
                         for (int r = 0; r < sp.removed.Count; r++)
                         {
                             int id = sp.removed[r];
-                            if (id < 0 || id > 65535)
+                            if (id < 0 || id > ushort.MaxValue)
                             {
                                 continue;
                             }
@@ -1984,7 +1976,7 @@ namespace PEAKNatureItems
                 {
                     foreach (var kv in ov)
                     {
-                        sp.weights.Add(new SavedWeight { id = (int)kv.Key, weight = kv.Value });
+                        sp.weights.Add(new SavedWeight { id = kv.Key, weight = kv.Value });
                     }
                 }
 
@@ -1993,7 +1985,7 @@ namespace PEAKNatureItems
                 {
                     foreach (var id in removed)
                     {
-                        sp.removed.Add((int)id);
+                        sp.removed.Add(id);
                     }
                 }
 

@@ -512,7 +512,7 @@ namespace PEAKNatureItems
             _copyRollDrop = NatureUi.CreateChoiceDropdown(
                 copyRow.transform,
                 new[] { "Vanilla", "Custom %", "Every attach point" },
-                new[] { 0, 1, 3 },
+                new[] { (int)CopyRollMode.Vanilla, (int)CopyRollMode.Custom, (int)CopyRollMode.EverySpot },
                 0,
                 OnCopyRollPicked,
                 200f);
@@ -529,7 +529,7 @@ namespace PEAKNatureItems
             eachLblLayout.minWidth = 130f; eachLblLayout.preferredWidth = 130f; eachLblLayout.flexibleWidth = 0f;
             _eachCopyDrop = NatureUi.CreateChoiceDropdown(
                 eachRow.transform, new[] { "Same item", "Mix", "New item" },
-                new[] { 0, 1, 2 }, 0,
+                new[] { (int)CopyVariety.Same, (int)CopyVariety.Mix, (int)CopyVariety.NewItem }, 0,
                 OnEachCopyPicked, 200f);
 
             var weightHint = NatureUi.CreateLabel(
@@ -1030,7 +1030,7 @@ namespace PEAKNatureItems
             modeLbl.color = NatureUi.CreamDim;
             _propModeDrop = NatureUi.CreateChoiceDropdown(
                 modeRow.transform, new[] { "Same item", "Mix", "New item" },
-                new[] { 0, 1, 2 }, 0,
+                new[] { (int)CopyVariety.Same, (int)CopyVariety.Mix, (int)CopyVariety.NewItem }, 0,
                 OnPropModePicked, 200f);
 
             _pickerSearch = NatureUi.CreateSearchField(_pickerPage.transform, "Search items...", FilterPicker);
@@ -1345,7 +1345,7 @@ namespace PEAKNatureItems
 
             // A ticked item with no stored weight shows 100, matching the "Equal chances" default;
             // unticked items show an empty field.
-            var weightText = selected && weight > 0 ? weight.ToString() : (selected ? 100.ToString() : string.Empty);
+            var weightText = selected && weight > 0 ? weight.ToString() : (selected ? "100" : string.Empty);
             NatureUi.CreateNumberField(
                 go.transform,
                 weightText,
@@ -1429,9 +1429,9 @@ namespace PEAKNatureItems
                 return;
 
             CopyVariety mode = CopyVariety.Same;
-            if (value == 1)
+            if (value == (int)CopyVariety.Mix)
                 mode = CopyVariety.Mix;
-            else if (value == 2)
+            else if (value == (int)CopyVariety.NewItem)
                 mode = CopyVariety.NewItem;
 
             LootStore.SetFixedMode(_pickingPrefab, mode);
@@ -1510,7 +1510,7 @@ namespace PEAKNatureItems
                 _propCopiesField.SetTextWithoutNotify("1");
 
             if (_propModeDrop != null)
-                _propModeDrop.SetValue(0);
+                _propModeDrop.SetValue((int)CopyVariety.Same);
 
             RebuildPickerRows();
         }
@@ -1622,7 +1622,7 @@ namespace PEAKNatureItems
             }
 
             // The copy roll enum value is passed straight as the dropdown value, so the dropdown
-            // values 0, 1 and 3 have to stay equal to Vanilla, Custom and EverySpot.
+            // values have to stay the CopyRollMode values.
             if (_copyRollDrop != null)
                 _copyRollDrop.SetValue((int)LootStore.GetCopyRoll(_selectedPool.Value));
 
@@ -1683,10 +1683,9 @@ namespace PEAKNatureItems
             if (!_selectedPool.HasValue)
                 return;
 
-            // Dropdown values map to modes: 3 is every attach point, 1 is custom, and anything
-            // else falls back to vanilla.
-            var mode = value == 3 ? CopyRollMode.EverySpot
-                : value == 1 ? CopyRollMode.Custom
+            // Dropdown values are the CopyRollMode values; anything else falls back to vanilla.
+            var mode = value == (int)CopyRollMode.EverySpot ? CopyRollMode.EverySpot
+                : value == (int)CopyRollMode.Custom ? CopyRollMode.Custom
                 : CopyRollMode.Vanilla;
 
             LootStore.SetCopyRoll(_selectedPool.Value, mode);
@@ -1721,9 +1720,9 @@ namespace PEAKNatureItems
                 return;
 
             var variety = CopyVariety.Same;
-            if (value == 1)
+            if (value == (int)CopyVariety.Mix)
                 variety = CopyVariety.Mix;
-            else if (value == 2)
+            else if (value == (int)CopyVariety.NewItem)
                 variety = CopyVariety.NewItem;
 
             LootStore.SetCopyVariety(_selectedPool.Value, variety);
