@@ -180,6 +180,7 @@ namespace PEAKNatureItems
             sb.Append('\n').Append(indent).Append(']');
         }
 
+        // ---------- reader ----------
         private static List<SavedPick> ReadPickList(Reader reader)
         {
             var list = new List<SavedPick>();
@@ -276,7 +277,6 @@ namespace PEAKNatureItems
             return list;
         }
 
-        // ---------- reader ----------
         private static List<SavedPool> ReadPoolList(Reader reader)
         {
             var list = new List<SavedPool>();

@@ -133,7 +133,7 @@ namespace PEAKNatureItems
             }
         }
 
-        // ---------- reads / writes (current truth) ----------
+        // ---------- reads / writes ----------
 
         /// <summary>True when the pool's loot deviates from vanilla: a multiplier, weight overrides
         /// or removed items.</summary>
@@ -299,7 +299,7 @@ namespace PEAKNatureItems
             Save();
         }
 
-        // ---------- PrefabSpawner (fixed scene spawn) multiplier ----------
+        // ---------- fixed scene spawners ----------
 
         /// <summary>True for visible scene prop rows: any named prefab except the Scoutmaster Soul.</summary>
         public static bool IsSceneProp(string prefabName)

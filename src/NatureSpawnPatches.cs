@@ -14,7 +14,8 @@ namespace PEAKNatureItems
         private static bool _loggedGuide;
 
         /// <summary>
-        /// Logs each distinct spawner setup in a scene once per scene name, only in debug builds.
+        /// Logs each distinct spawner setup in a scene once per scene name, only while debug logs are
+        /// on.
         /// </summary>
         internal static void DumpScene(string sceneName)
         {
